@@ -85,8 +85,12 @@ namespace Mail2v5Desktop.Tests
         public string[] Log(int count)
         {
             string log = Path.Combine(Dir, "browser.log");
-            for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < count); i++) Thread.Sleep(100);
-            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+            for (int i = 0; ; i++)
+            {
+                string[] lines = File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+                if (lines.Length >= count || i == 100) return lines;
+                Thread.Sleep(100);
+            }
         }
     }
 
