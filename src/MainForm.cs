@@ -276,20 +276,24 @@ namespace Mail2v5Desktop
                     {
                         HttpListenerContext context = localServer.GetContext();
                         
-                        string targetServer = (serverBox != null) ? serverBox.Text.Trim().TrimEnd('/') : "https://mailhost.example";
-                        string jsServer = targetServer.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'").Replace("<", "\\x3c");
+                        try
+                        {
+                            string targetServer = (serverBox != null) ? ((string)serverBox.Invoke(new Func<string>(() => serverBox.Text))).Trim().TrimEnd('/') : "https://mailhost.example";
+                            string jsServer = targetServer.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'").Replace("<", "\\x3c");
                         
-                        // Внедряем текущий сервер в конфиг приложения прямо на лету!
-                        string responseHtml = embeddedHtml.Replace(
-                            "const DEFAULT_REMOTE_SERVER = \"https://mailhost.example\";", 
-                            $"const DEFAULT_REMOTE_SERVER = \"{jsServer}\"; localStorage.setItem('jalvobex_server_url', '{jsServer}');"
-                        );
+                            // Внедряем текущий сервер в конфиг приложения прямо на лету!
+                            string responseHtml = embeddedHtml.Replace(
+                                "const DEFAULT_REMOTE_SERVER = \"https://mailhost.example\";", 
+                                $"const DEFAULT_REMOTE_SERVER = \"{jsServer}\"; localStorage.setItem('jalvobex_server_url', '{jsServer}');"
+                            );
 
-                        byte[] buffer = Encoding.UTF8.GetBytes(responseHtml);
-                        context.Response.ContentType = "text/html; charset=utf-8";
-                        context.Response.ContentLength64 = buffer.Length;
-                        context.Response.OutputStream.Write(buffer, 0, buffer.Length);
-                        context.Response.OutputStream.Close();
+                            byte[] buffer = Encoding.UTF8.GetBytes(responseHtml);
+                            context.Response.ContentType = "text/html; charset=utf-8";
+                            context.Response.ContentLength64 = buffer.Length;
+                            context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+                            context.Response.OutputStream.Close();
+                        }
+                        catch { }
                     }
                 }
                 catch { }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -149,6 +150,18 @@ namespace Mail2v5Desktop.Tests
                 app.Box = "https://a\"b.example";
                 Assert.Contains("const DEFAULT_REMOTE_SERVER = \"https://a\\\"b.example\"; localStorage.setItem('jalvobex_server_url', 'https://a\\\"b.example');",
                     web.DownloadString("http://127.0.0.1:18255/"));
+
+                // A browser that drops its request while the page is made: the next one is still served.
+                var release = new ManualResetEventSlim();
+                app.Form.BeginInvoke(new Action(release.Wait));
+                byte[] get = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                using (var dropped = new TcpClient("127.0.0.1", 18255) { LingerState = new LingerOption(true, 0) })
+                {
+                    dropped.GetStream().Write(get, 0, get.Length);
+                    Thread.Sleep(500);
+                }
+                release.Set();
+                Assert.Contains("https://a\\\"b.example", web.DownloadString("http://127.0.0.1:18255/"));
             }
         }
 
