@@ -38,7 +38,7 @@ namespace Mail2v5Desktop
             // Читаем вшитый веб-интерфейс (index.html)
             try
             {
-                using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("index.html"))
+                using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("index.html"))
                 {
                     if (stream != null)
                     {
@@ -66,7 +66,7 @@ namespace Mail2v5Desktop
             // Иконка приложения
             try
             {
-                using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"))
+                using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"))
                 {
                     if (stream != null)
                     {
@@ -86,7 +86,7 @@ namespace Mail2v5Desktop
             // Логотип приложения в углу
             try
             {
-                using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("icon_96.png"))
+                using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("icon_96.png"))
                 {
                     if (stream != null)
                     {
@@ -255,7 +255,7 @@ namespace Mail2v5Desktop
 
             trayIcon = new NotifyIcon();
             trayIcon.Text = "jalvobex Mail (mailhost.example)";
-            trayIcon.Icon = this.Icon != null ? this.Icon : System.Drawing.SystemIcons.Application;
+            trayIcon.Icon = this.Icon != null ? this.Icon : SystemIcons.Application;
             trayIcon.ContextMenuStrip = trayMenu;
             trayIcon.Visible = true;
             trayIcon.DoubleClick += (s, e) => LaunchAppWindow();
